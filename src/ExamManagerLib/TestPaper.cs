@@ -356,7 +356,7 @@ Select 1 From Exam_Question Q  WITH(NOLOCK) Where Exists(
                 {//乱序试题
                     if (config.IsLoadRandom)
                     {//按抽到的顺序加载
-                       
+                        sb.Append(GetIndexQuestion(dr, dtItem, dtAnswer, j));
                     }
                     else
                     {//重新排序

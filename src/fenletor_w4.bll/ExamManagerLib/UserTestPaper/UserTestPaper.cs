@@ -155,7 +155,7 @@ Case When A.TestStatus=5 And A.TotalScore>=T.PassScore Then '及格' When A.Test
 U.UserName,U.Account,U.PostTitle,Convert(float,Round(A.ExamTime/60,2)) As ExamMinute, 
  C.UserName CheckUserName,D.DepartmentName,D.AncestorName,b.ParamValueName PostName,f.ParamValueName BusinessName 
  From Exam_UserTestPaper A WITH(NOLOCK) 
- Inner Join Office_RelateUser R WITH(NOLOCK) On R.RelateID=A.TestPaperID And R.TableName='Exam_TestPaper' AND R.CID=" + COSystemLib.Ado.SystemUsers.UserID + @" AND R.Type=1 
+ Inner Join Office_RelateUser R WITH(NOLOCK) On R.RelateID=A.TestPaperID And R.TableName='Exam_TestPaper' AND R.CID=" + COSystemLib.Ado.SystemUsers.UserID + @" AND R.TypeID=1 
 Left Join Exam_TestPaper T WITH(NOLOCK) On T.ID=A.TestPaperID 
 Left Join System_Users U WITH(NOLOCK) On A.UserID=U.UserID 
 Left Join System_Users C WITH(NOLOCK) On A.CheckUserID=C.UserID  
