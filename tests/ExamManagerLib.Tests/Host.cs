@@ -1,5 +1,7 @@
 // The host's part (design.md section 3): what a page does before it calls the library, and the host
 // system's own rows (users, departments, roles) that the tests need.
+using System;
+using System.Collections;
 using System.Globalization;
 using System.IO;
 using System.Threading;
@@ -62,6 +64,46 @@ namespace ExamManagerLib.Tests
             }
         }
 
+        /// <summary>页面的新增题目：选项以 * 开头的为答案</summary>
+        protected static long AddQuestion(long typeID, int kind, string content, params string[] items)
+        {
+            Hashtable htItem = new Hashtable();
+            for (int i = 0; i < items.Length; i++)
+            {
+                htItem["QuestionContent" + i] = items[i].TrimStart('*');
+                htItem["IsAnswer" + i] = items[i].StartsWith("*") ? "1" : "0";
+            }
+            Hashtable ht = new Hashtable { { "QuestionTypeID", typeID }, { "QuestionKind", kind }, { "QuestionContent", content },
+                { "Answer", kind == 4 ? "参考答案" : "" }, { "KnowledgePoints", "知识点" + kind }, { "Score", 5 }, { "OrderID", 0 } };
+            Assert.Equal(100, new Question().Add(ht, htItem).Code);
+            return (long)Scalar("SELECT MAX(ID) FROM Exam_Question");
+        }
+
+        protected static long Category(string name, long departmentID)
+        {
+            new QuestionType().Add(name, 0, departmentID);
+            return (long)Scalar("SELECT MAX(ID) FROM Exam_QuestionType");
+        }
+
+        /// <summary>组题规则：Key=Value 以 ∝ 连接</summary>
+        protected static string Rule(int index, int kind, int count, long typeID = 0)
+        {
+            return "MethodIndex=" + index + "∝QuestionTypeID=" + (typeID > 0 ? typeID.ToString() : "") + "∝KnowledgePoints=∝DifficultyLevel=∝QuestionKind=" + kind + "∝QuestionCount=" + count;
+        }
+
+        /// <summary>页面的新增试卷：单选 2 分、问答 8 分，规则以 § 分隔；返回试卷 ID</summary>
+        protected static long AddPaper(string name, string method, string checkers = "", int testee = 1)
+        {
+            Hashtable ht = new Hashtable { { "TestPaperName", name }, { "TestPaperTypeID", 1 }, { "PaperStatus", 1 }, { "DepartmentID", 1 },
+                { "OrderID", 0 }, { "ExamBeginDate", DateTime.Now.AddDays(-1).ToString() }, { "ExamEndDate", DateTime.Now.AddDays(1).ToString() },
+                { "Testee", testee }, { "QueryAnswer", 1 }, { "PassScore", 6 }, { "CheckUserID", checkers } };
+            Hashtable htItem = new Hashtable { { "Score0", 2 }, { "QuestionKind0", 1 }, { "OrderID0", 1 }, { "Score1", 8 }, { "QuestionKind1", 4 },
+                { "OrderID1", 2 }, { "AchievementUserID", checkers }, { "ReportUserID", checkers } };
+            LastAdd = new TestPaper().Add(ht, htItem, method);
+            return (long)Scalar("SELECT MAX(ID) FROM Exam_TestPaper");
+        }
+
+        protected static string LastAdd;
         /// <summary>一个部门和其中的一个用户（管理该部门）</summary>
         protected static long User(string name, long departmentID = 1)
         {

@@ -15,27 +15,6 @@ namespace ExamManagerLib.Tests
             SignIn(user, 1);
         }
 
-        /// <summary>页面的新增题目：选项以 * 开头的为答案</summary>
-        internal static long AddQuestion(long typeID, int kind, string content, params string[] items)
-        {
-            Hashtable htItem = new Hashtable();
-            for (int i = 0; i < items.Length; i++)
-            {
-                htItem["QuestionContent" + i] = items[i].TrimStart('*');
-                htItem["IsAnswer" + i] = items[i].StartsWith("*") ? "1" : "0";
-            }
-            Hashtable ht = new Hashtable { { "QuestionTypeID", typeID }, { "QuestionKind", kind }, { "QuestionContent", content },
-                { "Answer", kind == 4 ? "参考答案" : "" }, { "KnowledgePoints", "知识点" + kind }, { "Score", 5 }, { "OrderID", 0 } };
-            Assert.Equal(100, new Question().Add(ht, htItem).Code);
-            return (long)Scalar("SELECT MAX(ID) FROM Exam_Question");
-        }
-
-        internal static long Category(string name, long departmentID)
-        {
-            new QuestionType().Add(name, 0, departmentID);
-            return (long)Scalar("SELECT MAX(ID) FROM Exam_QuestionType");
-        }
-
         [Fact]
         public void AddAndEdit_ItemsKeptChangedAddedDropped_IsEditUntilAnswered()
         {
