@@ -32,7 +32,7 @@ namespace ExamManagerLib.Tests
             Assert.Equal(new object[] { "贰", "四", "五" }, items.Rows.Cast<DataRow>().Select(r => r["QuestionContent"]).ToArray());
             Assert.Equal((long)htItem["ID0"], items.Rows[0]["ID"]);
             Assert.Equal("1+1=?", Scalar("SELECT QuestionContent FROM Exam_Question WHERE ID=" + id));
-            Assert.NotNull(Scalar("SELECT UpdateTime FROM Exam_Question WHERE ID=" + id));
+            Assert.Equal(System.DateTime.Today, ((System.DateTime)Scalar("SELECT UpdateTime FROM Exam_Question WHERE ID=" + id)).Date);
 
             Assert.True(q.IsEdit(id));
             long content = Exec("INSERT INTO Exam_TestPaperContent(TestPaperID,QuestionID,PaperCountID) VALUES(1," + id + ",1)");
