@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using COSystemLib.Base;
 using MySqlConnector;
 
@@ -70,8 +71,7 @@ namespace COSystemLib
         {
             return Call(conn =>
             {
-                MySqlCommand cmd = new MySqlCommand(name, conn) { CommandType = CommandType.StoredProcedure };
-                MySqlCommandBuilder.DeriveParameters(cmd);
+                MySqlCommand cmd = ProcCommand(conn, name);
                 foreach (MySqlParameter p in cmd.Parameters)
                     p.Value = DBNull.Value;
                 if (pl != null)
@@ -116,15 +116,18 @@ namespace COSystemLib
             return null;
         }
 
-        /// <summary>过程的参数名，按顺序（供 Exec 改写为 CALL）</summary>
-        static IList<string> ProcParameters(MySqlConnection conn, string name)
+        /// <summary>调用过程的命令，参数按过程自己的定义</summary>
+        static MySqlCommand ProcCommand(MySqlConnection conn, string name)
         {
             MySqlCommand cmd = new MySqlCommand(name, conn) { CommandType = CommandType.StoredProcedure };
             MySqlCommandBuilder.DeriveParameters(cmd);
-            List<string> names = new List<string>();
-            foreach (MySqlParameter p in cmd.Parameters)
-                names.Add(p.ParameterName.TrimStart('@'));
-            return names;
+            return cmd;
+        }
+
+        /// <summary>过程的参数名，按顺序（供 Exec 改写为 CALL）</summary>
+        static IList<string> ProcParameters(MySqlConnection conn, string name)
+        {
+            return ProcCommand(conn, name).Parameters.Cast<MySqlParameter>().Select(p => p.ParameterName.TrimStart('@')).ToList();
         }
     }
 }
