@@ -154,7 +154,7 @@ CREATE TABLE Exam_UserTestPaper (
   ExamEndDate DATETIME,
   PlanExamBeginDate DATETIME,
   PlanExamEndDate DATETIME,
-  ExamTime INT,
+  ExamTime INT DEFAULT 0,
   LastExamDate DATETIME,
   ForceUserId BIGINT NULL,
   CheckUserID BIGINT,

@@ -63,18 +63,19 @@ namespace ExamManagerLib.Tests
         public void KeepTime_LogsAndHeartbeat()
         {
             UserTestPaper utp = new UserTestPaper();
-            long force = 0;
-            Assert.Equal(100, utp.UserExam(exam, 30, ref force).Code);
-            Assert.Equal(-1, force);
-            utp.UserExam(exam, 20, ref force);
-            Assert.Equal(30, Column("ExamTime"));
-
             long log = long.Parse(utp.InsertUserTestPaperLog(exam));
-            Assert.Equal(30, Scalar("SELECT LastExamTime FROM Exam_UserTestPaperLog WHERE ID=" + log));
+            Assert.Equal(0, Scalar("SELECT LastExamTime FROM Exam_UserTestPaperLog WHERE ID=" + log));
             Exec("UPDATE Exam_UserTestPaperLog SET BeginDate=NOW()-INTERVAL 90 SECOND WHERE ID=" + log);
             Assert.Equal("100", utp.UpdateUserTestPaperLog(log, exam));
             Assert.Equal(90, Column("ExamTime"));
             Assert.Equal(1, Scalar("SELECT Status FROM Exam_UserTestPaperLog WHERE ID=" + log));
+            Assert.Equal(90, Scalar("SELECT LastExamTime FROM Exam_UserTestPaperLog WHERE ID=" + utp.InsertUserTestPaperLog(exam)));
+
+            long force = 0;
+            Assert.Equal(100, utp.UserExam(exam, 120, ref force).Code);
+            Assert.Equal(-1, force);
+            utp.UserExam(exam, 20, ref force);
+            Assert.Equal(120, Column("ExamTime"));
         }
 
         [Fact]
