@@ -84,12 +84,12 @@ namespace ExamManagerLib.Tests
             Answer(single, exam, wrong);
             Assert.Equal(0m, Scalar("SELECT TesterScore FROM Exam_UserTestPaperAnswer WHERE TestPaperContentID=" + single));
             Answer(single, exam, right);
-            Answer(essay, exam, "我的回答");
+            Answer(essay, exam, "我的\"回答\"");
             UserTestPaperAnser a = new UserTestPaperAnser();
             DataTable dt = a.Query(" And A.UserTestPaperID=" + exam + " Order By A.TestPaperContentID");
             Assert.Equal(new object[] { 2m, 1, 1 }, new[] { dt.Rows[0]["TesterScore"], dt.Rows[0]["IsCorrect"], dt.Rows[0]["IsCheck"] });
             Assert.Equal(0, dt.Rows[1]["IsCheck"]);
-            Assert.Equal(single + "∝" + right + "§" + essay + "∝我的回答§", new UserTestPaper().GetTempAnswer(new Hashtable { { "@UserTestPaperID", exam } }));
+            Assert.Equal(single + "∝" + right + "§" + essay + "∝我的\"回答\"§", new UserTestPaper().GetTempAnswer(new Hashtable { { "@UserTestPaperID", exam } }));
 
             long force = 0;
             Hashtable ht = new Hashtable { { "@UserTestPaperID", exam }, { "@TestPaperContentID", essay }, { "@IsSuspect", 1 } };
@@ -97,7 +97,7 @@ namespace ExamManagerLib.Tests
             TestPaper tp = new TestPaper { ExamFlag = 1, config = { UserTestPaperID = exam } };
             string json = tp.GetPaperContent(paper, 1);
             Assert.Contains("IsSuspect:\"1\"", json);
-            Assert.Contains("TesterAnswer:\"我的回答\",IsSave:true", json);
+            Assert.Contains("TesterAnswer:\"我的&quot;回答&quot;\",IsSave:true", json);
             Assert.Contains("TesterAnswer:\"" + right + "\",IsSave:true", json);
             ht["@IsSuspect"] = 0;
             a.Suspect(ht, ref force);

@@ -25,8 +25,8 @@ namespace ExamManagerLib.Tests
             UserTestPaperAnser a = new UserTestPaperAnser();
             Assert.Equal(-100, a.FinishCheck(exam).Code);
 
-            Assert.Equal(100, a.Tester(essay, exam, "6", "甲", "要点不全").Code);
-            Assert.Contains("CheckUserName:\"甲\",ScoreReason:\"要点不全\",TesterID:", tp.GetPaperContent(paper, 1));
+            Assert.Equal(100, a.Tester(essay, exam, "6", "甲", "漏了\"要点\"").Code);
+            Assert.Contains("CheckUserName:\"甲\",ScoreReason:\"漏了&quot;要点&quot;\",TesterID:", tp.GetPaperContent(paper, 1));
             Assert.Contains("TesterScore:\"6.00\",IsCorrect:\"0\",IsCheck:\"1\"", tp.GetPaperContent(paper, 1));
             Assert.Equal(100, a.FinishCheck(exam).Code);
             Assert.Equal(100, utp.ExamCheckFinish(exam).Code);

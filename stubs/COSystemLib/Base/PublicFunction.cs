@@ -19,7 +19,7 @@ namespace COSystemLib.Base
 
         public static string ToHtml(string text)
         {
-            return text.Replace("\r\n", "<br>").Replace("\n", "<br>").Replace("\r", "<br>");
+            return text.Replace("\r\n", "<br>").Replace("\n", "<br>").Replace("\r", "<br>").Replace("\"", "&quot;");
         }
 
         /// <summary>一条规则：Key=Value 以 ∝ 连接</summary>
