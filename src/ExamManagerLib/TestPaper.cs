@@ -993,7 +993,7 @@ Begin
   Insert Into Exam_UserTestPaper(UserID,TestPaperID,PaperCountID,TestCount,TestStatus,TotalScore,SubjectiveScore,ObjectiveScore) values 
   (@UserID,@TestPaperID,@PaperCountID,@TestCount,1,0,0,0)
  Insert Into System_TimeMessage(ToUserID,SendUserID,Content,Location,TypeID,WorkID,SendDateTime,WakeDateTime,BusinessDateTime,Remark)
-Select A.UserID,@UserID,A.UserName+'申请参加('+B.TestPaperName+')考试需要您进行审批',
+Select A.UserID,@UserID,(Select UserName From System_Users Where UserID=@UserID)+'申请参加('+B.TestPaperName+')考试需要您进行审批',
 'javascript:window.open(IPATH+''/OfficeManagement/ExamManager/TestPaperCheckUsers.aspx?ID=" + TestPaperID.ToString() + @"&TestPaperName='+B.TestPaperName+''');',
 104032,@TestPaperID,GetDate(),GetDate(),GetDate(),'' From System_Users A  WITH(NOLOCK) Left Join Exam_TestPaper B WITH(NOLOCK)  On B.ID=" + TestPaperID.ToString() + @" Where A.UserID IN( 
  Select UserID From System_RoleUser WITH(NOLOCK)  Where RoleID IN( 

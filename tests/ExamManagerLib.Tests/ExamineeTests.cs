@@ -37,7 +37,7 @@ namespace ExamManagerLib.Tests
             Assert.Equal(100, tp.App(paper, 1, 1).Code);
             Assert.Equal(100, tp.App(paper, 1, 1).Code);
             Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM Exam_UserTestPaper WHERE TestStatus=1"));
-            Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM System_TimeMessage WHERE ToUserID=" + manager + " AND WorkID=" + paper + " AND Content LIKE '%申请参加(期中)考试需要您进行审批'"));
+            Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM System_TimeMessage WHERE ToUserID=" + manager + " AND WorkID=" + paper + " AND Content='乙申请参加(期中)考试需要您进行审批'"));
 
             SignIn(manager, 1);
             UserTestPaper utp = new UserTestPaper();
