@@ -176,7 +176,9 @@ BEGIN
   IF nid IS NULL THEN
     SET ReturnValue = IF(IFNULL(NewQuestionID, 0) > 0, -91, -90);
   ELSE
-    UPDATE Exam_TestPaperContent C SET C.QuestionID = nid WHERE C.ID = ID;
+    UPDATE Exam_TestPaperContent C SET C.QuestionID = nid,
+      C.QuestionScore = IFNULL((SELECT MIN(K.Score) FROM Exam_TestPaperQuestionKind K WHERE K.TestPaperID = pid AND K.QuestionKind = k),
+                               (SELECT Q.Score FROM Exam_Question Q WHERE Q.ID = nid)) WHERE C.ID = ID;
     SET ReturnValue = 100;
   END IF;
 END//

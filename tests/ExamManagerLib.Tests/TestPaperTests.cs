@@ -137,10 +137,12 @@ namespace ExamManagerLib.Tests
             long single = (long)Scalar("SELECT C.ID FROM Exam_TestPaperContent C JOIN Exam_Question Q ON Q.ID=C.QuestionID WHERE Q.QuestionKind=1 AND C.TestPaperID=" + id);
             long essay = (long)Scalar("SELECT C.ID FROM Exam_TestPaperContent C JOIN Exam_Question Q ON Q.ID=C.QuestionID WHERE Q.QuestionKind=4 AND C.TestPaperID=" + id);
             long drawn = (long)Scalar("SELECT QuestionID FROM Exam_TestPaperContent WHERE ID=" + single);
+            Exec("DELETE FROM Exam_TestPaperQuestionKind WHERE QuestionKind=1; UPDATE Exam_Question SET Score=9 WHERE ID<>" + drawn);
             TestPaper tp = new TestPaper();
 
             Assert.Equal(100, tp.QuestionAutoChange(single, 0).Code);
             Assert.NotEqual(drawn, Scalar("SELECT QuestionID FROM Exam_TestPaperContent WHERE ID=" + single));
+            Assert.Equal(9m, Scalar("SELECT QuestionScore FROM Exam_TestPaperContent WHERE ID=" + single));
             COSystemLib.ReturnCode rc = tp.QuestionAutoChange(essay, 0);
             Assert.Equal(-90, rc.Code);
             Assert.Equal("题库中没有可更换的试题", rc.Summary);
@@ -150,6 +152,7 @@ namespace ExamManagerLib.Tests
             Assert.Equal("新试题必须和原试题题型一致", rc.Summary);
             Assert.Equal(100, tp.QuestionAutoChange(single, drawn).Code);
             Assert.Equal(drawn, Scalar("SELECT QuestionID FROM Exam_TestPaperContent WHERE ID=" + single));
+            Assert.Equal(5m, Scalar("SELECT QuestionScore FROM Exam_TestPaperContent WHERE ID=" + single));
         }
     }
 }
