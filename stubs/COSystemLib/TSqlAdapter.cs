@@ -140,6 +140,8 @@ namespace COSystemLib
                         seenSelect = true;
                     else if (t.Is("SET") && first == "UPDATE" && !seenSet)
                         seenSet = true;
+                    else if (t.Is("INSERT") && first == "WITH" && !seenSelect)
+                        first = "INSERT";
                     else break;
                 }
                 s.Add(t);
@@ -202,7 +204,13 @@ namespace COSystemLib
             if (s[0].Is("DELETE") && !Word(s, 1, "FROM"))
                 s.Insert(1, new Node(K.Word, "FROM"));
             if (s[0].Is("WITH"))
+            {
                 s.Insert(1, new Node(K.Word, "RECURSIVE"));
+                // WITH … INSERT INTO t SELECT → INSERT INTO t WITH RECURSIVE … SELECT
+                int insert = IndexOf(s, 1, "INSERT"), select = IndexOf(s, insert, "SELECT");
+                if (insert < s.Count)
+                    s = s.GetRange(insert, select - insert).Concat(s.Take(insert)).Concat(s.Skip(select)).ToList();
+            }
             if (s[0].Is("EXEC") || s[0].Is("EXECUTE"))
             {
                 string name = s[1].Text;

@@ -71,17 +71,19 @@ namespace ExamManagerLib.Tests
                 AddQuestion(type, 4, "题" + author);
             }
             SignIn(user, 1);
+            AddQuestion(Category("下级", 2), 4, "下级题");
             Question q = new Question();
             Assert.Equal(0, q.QueryKindCount(null));
             Assert.Equal("", q.ViewRight("10403210"));
 
             Exec("INSERT INTO System_RoleUser VALUES(" + user + ",7)");
-            foreach (var right in new[] { new { View = "2", Count = 1L }, new { View = "1", Count = 3L }, new { View = "0", Count = 4L } })
+            foreach (var right in new[] { new { View = "2", Count = 2L }, new { View = "1", Count = 4L }, new { View = "0", Count = 5L } })
             {
                 Exec("INSERT INTO System_RoleRight VALUES(7,'10403210','" + right.View + "')");
                 Assert.Equal(right.View, q.ViewRight("10403210"));
                 Assert.Equal(right.Count, q.QueryKindCount(null));
             }
+            Assert.Equal(q.Query((string)null).Rows.Count, q.QueryKindCount(null));
             Assert.Equal(1, q.QueryKindCount(" And A.CreateUserID=" + other));
         }
 

@@ -96,11 +96,12 @@ namespace ExamManagerLib
                  "Declare @ViewRight varchar(10) \n"+
                  "Select @ViewRight=MIN(R.ViewRight)  From System_RoleUser A WITH(NOLOCK)  Left Join System_RoleRight R WITH(NOLOCK)  On A.RoleID=R.RoleID Where A.UserID="+UserID+" And R.MenuID='10403210'  \n"+
                  "Declare @Dep table(DepartmentID varchar(20)) \n" +
-                 "insert into @Dep \n"+
+                 ";With Dep As ( \n"+
                  "Select Convert(varchar(20),DepartmentID) DepartmentID From System_UserDepartmentManage WITH(NOLOCK)  Where  UserID="+UserID+" \n"+
                  "	Union All\n"+
                  "	Select  Convert(varchar(20),AA.DepartmentID) DepartmentID From System_Department AA WITH(NOLOCK) \n"+
-                 "	Inner Join @Dep D On AA.FatherDepartmentID=Case When D.DepartmentID='0' Then '' Else D.DepartmentID End	\n"+
+                 "	Inner Join Dep D On AA.FatherDepartmentID=Case When D.DepartmentID='0' Then '' Else D.DepartmentID End	\n"+
+                 ")insert into @Dep Select DepartmentID From Dep \n"+
                  " IF(@ViewRight='0') \n"+
                  " Select Count(*) As Count  \n" +
                  " From Exam_Question A WITH(NOLOCK)  Left Join Exam_QuestionType B  WITH(NOLOCK) On A.QuestionTypeID=B.ID \n" +
