@@ -842,7 +842,7 @@ Update Exam_TestPaper Set ");
 
             sqlCommand.Append(@"Declare @MaxRID bigint 
 Select @MaxRID=Max(RID)+1 From Office_RelateUser 
-Delete Office_RelateUser Where RelateID=@TestPaperID And TableName like 'Exam_TestPaper%' 
+Delete Office_RelateUser Where RelateID=@TestPaperID And TableName='Exam_TestPaper' 
 Insert Into Office_RelateUser(RID,TableName,RelateID,TypeID,CID,CreateUserID) 
 Select IsNull(@MaxRID,1),'Exam_TestPaper',@TestPaperID,1,A.UserID," + SystemUsers.UserID + @" 
  From System_Users A  WITH(NOLOCK) Where Exists(Select 1 From dbo.f_splitstr('" + Admin.Replace("'", "''") + @"',',') F Where F.F1=A.UserID) 

@@ -49,7 +49,7 @@ namespace ExamManagerLib.Tests
         {
             long id = AddPaper("期中", Rule(0, 1, 1));
             TestPaper tp = new TestPaper();
-            Hashtable htItem = new Hashtable { { "Score0", 3 }, { "QuestionKind0", 1 }, { "OrderID0", 1 }, { "AchievementUserID", "" }, { "ReportUserID", "" } };
+            Hashtable htItem = new Hashtable { { "Score0", 3 }, { "QuestionKind0", 1 }, { "OrderID0", 1 }, { "AchievementUserID", user }, { "ReportUserID", user } };
             Assert.Equal("2#2", tp.Edit(new Hashtable { { "TestPaperName", "期中改" } }, htItem, Rule(0, 1, 2), id));
             Assert.Equal(6m, Scalar("SELECT TotalPaperScore FROM Exam_TestPaper WHERE ID=" + id));
 
@@ -61,6 +61,8 @@ namespace ExamManagerLib.Tests
             Assert.Equal(100, tp.Edit(new Hashtable { { "TestPaperName", "期末" }, { "Remark", "" }, { "CheckUserID", user.ToString() } }, id).Code);
             Assert.Equal("期末", tp.Query(" And A.ID=" + id).Rows[0]["TestPaperName"]);
             Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM Exam_TestPaperContent WHERE TestPaperID=" + id));
+            Assert.Equal(id, tp.QueryTestPapers(null).Rows.Cast<DataRow>().Single()["ID"]);
+            Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM Office_RelateUser WHERE TableName='Exam_TestPaper_Performance' AND RelateID=" + id));
         }
 
         [Fact]
