@@ -371,7 +371,8 @@ Select 1 From Exam_Question Q  WITH(NOLOCK) Where Exists(
                 sb.Append("]");
                 sb.Append("},");
             }
-            sb.Remove(sb.ToString().Length - 1, 1);
+            if (dtKind.Rows.Count > 0)
+                sb.Remove(sb.ToString().Length - 1, 1);
             sb.Append("]}");
             return sb.ToString();
         }

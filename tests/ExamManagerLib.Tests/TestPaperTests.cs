@@ -130,6 +130,7 @@ namespace ExamManagerLib.Tests
             TestPaper loaded = new TestPaper { config = { QuestionRandom = true, IsLoadRandom = true } };
             Assert.Contains("QuestionContent:\"问答\"", loaded.GetPaperContent(id, 1));
             Assert.Contains("QuestionContent:\"单选一\"", loaded.GetPaperContent(id, 1));
+            Assert.Equal("{TestPaper:[]}", tp.GetPaperContent(AddPaper("空卷", ""), 1));
         }
 
         [Fact]
