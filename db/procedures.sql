@@ -428,17 +428,17 @@ BEGIN
   WHERE IFNULL(TestPaperID, 0) = 0 OR A.TestPaperID = TestPaperID
   ORDER BY D.OrderStr, A.ExamBeginDate, A.ID;
   IF IFNULL(TestPaperID, 0) <> 0 THEN
-    -- 同一题在几套卷中只列一次（列名不可重复），作答按题对到其首个试卷内容ID
+    -- 同一题在几套卷中只列一次，作答按题对到其首个试卷内容ID
     SELECT MIN(C.ID) AS ID, Q.QuestionContent FROM Exam_TestPaperContent C
     INNER JOIN Exam_Question Q ON Q.ID = C.QuestionID
     WHERE C.TestPaperID = TestPaperID AND Q.QuestionKind >= 4
-    GROUP BY Q.QuestionContent ORDER BY MIN(C.ID);
+    GROUP BY Q.ID, Q.QuestionContent ORDER BY MIN(C.ID);
     SELECT R.ID AS TestPaperContentID, A.UserTestPaperID, A.TesterAnswer FROM Exam_UserTestPaperAnswer A
     INNER JOIN Exam_TestPaperContent C ON C.ID = A.TestPaperContentID
     INNER JOIN Exam_Question Q ON Q.ID = C.QuestionID
-    INNER JOIN (SELECT MIN(C2.ID) AS ID, Q2.QuestionContent FROM Exam_TestPaperContent C2
+    INNER JOIN (SELECT MIN(C2.ID) AS ID, Q2.ID AS QuestionID FROM Exam_TestPaperContent C2
       INNER JOIN Exam_Question Q2 ON Q2.ID = C2.QuestionID
-      WHERE C2.TestPaperID = TestPaperID AND Q2.QuestionKind >= 4 GROUP BY Q2.QuestionContent) R ON R.QuestionContent = Q.QuestionContent
+      WHERE C2.TestPaperID = TestPaperID AND Q2.QuestionKind >= 4 GROUP BY Q2.ID) R ON R.QuestionID = Q.ID
     WHERE C.TestPaperID = TestPaperID;
   END IF;
 END//

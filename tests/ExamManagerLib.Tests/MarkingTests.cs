@@ -45,6 +45,9 @@ namespace ExamManagerLib.Tests
             DataTable dt = utp.LookOver(new Hashtable { { "@TestPaperID", paper } });
             Assert.Equal(new[] { "序号", "部门名称", "姓名", "登录帐号", "考试状态", "客观题成绩", "主观题成绩", "总成绩", "问答" }, dt.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
             Assert.Equal(new object[] { "1", "部门1", "乙", "乙", "已完成", "10.00", "我的回答" }, new[] { 0, 1, 2, 3, 4, 7, 8 }.Select(i => dt.Rows[0][i]));
+            long twin = Exec("INSERT INTO Exam_TestPaperContent(TestPaperID,QuestionID,PaperCountID) VALUES(" + paper + "," + AddQuestion(0, 4, "问答") + ",1)");
+            Exec("INSERT INTO Exam_UserTestPaperAnswer(UserTestPaperID,TestPaperContentID,TesterAnswer) VALUES(" + exam + "," + twin + ",'另一回答')");
+            Assert.Equal(new object[] { "我的回答", "另一回答" }, new[] { 8, 9 }.Select(i => utp.LookOver(new Hashtable { { "@TestPaperID", paper } }).Rows[0][i]));
             long other = User("丙");
             utp.ArrangeUserID(other.ToString(), (int)paper, "", "");
             Assert.Equal("不需要作答", utp.LookOver(new Hashtable { { "@TestPaperID", paper } }).Rows.Cast<DataRow>().Single(r => (string)r["姓名"] == "丙")["问答"]);

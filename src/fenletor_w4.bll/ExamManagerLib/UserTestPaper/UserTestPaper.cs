@@ -295,7 +295,7 @@ T.PaperDisplayType,Convert(float,Round(A.ExamTime/60,2)) As ExamMinute,
                 for (int i = 0, count = PaperContent.Rows.Count; i < count; i++)
                 {
                     DataRow DR = PaperContent.Rows[i];
-                    Dt1.Columns.Add(new DataColumn(DR["QuestionContent"].ToString(), System.Type.GetType("System.String")));
+                    Dt1.Columns.Add(new DataColumn(DR["QuestionContent"].ToString() + (Dt1.Columns.Contains(DR["QuestionContent"].ToString()) ? "(" + (i + 1) + ")" : ""), System.Type.GetType("System.String")));
                 }
             }
             for (int i = 0, count = Dt.Rows.Count; i < count; i++)
