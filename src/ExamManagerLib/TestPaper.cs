@@ -542,7 +542,7 @@ Select 1 From Exam_Question Q  WITH(NOLOCK) Where Exists(
         {
             Answer = (drItem.Length > 0 ? "" : "null");
             StringBuilder sb = new StringBuilder();
-            Random rd = new System.Random();
+            Random rd = new System.Random(Guid.NewGuid().GetHashCode());
             StringBuilder sbClare = new System.Text.StringBuilder();
 
             int j = 0;

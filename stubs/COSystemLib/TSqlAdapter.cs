@@ -1,5 +1,6 @@
 // Stand-in for the COSystemLib framework (not to be had here): rewrites the T-SQL batches that the library
-// builds into MariaDB SQL, for the constructs listed in schema-inventory.md section 4 and no others.
+// builds into MariaDB SQL, for the constructs listed in schema-inventory.md section 4 and SET XACT_ABORT, and no
+// others.
 // A batch is split into statements (T-SQL needs no ';'), each statement is rewritten, and the whole runs as
 // one BEGIN NOT ATOMIC ... END when it has IF, otherwise as ';'-joined statements.
 using System;
@@ -104,6 +105,7 @@ namespace COSystemLib
                 if (inBlock && Word(n, i, "END")) { i++; break; }
                 if (Word(n, i, "BEGIN") && Word(n, i + 1, "TRAN", "TRANSACTION")) { i += 2; stmts.Add("START TRANSACTION"); }
                 else if (Word(n, i, "COMMIT")) { i += Word(n, i + 1, "TRAN", "TRANSACTION") ? 2 : 1; stmts.Add("COMMIT"); }
+                else if (Word(n, i, "SET") && Word(n, i + 1, "XACT_ABORT")) i += 3; // MariaDB 出错即停且不提交，本如 XACT_ABORT ON
                 else if (Word(n, i, "BEGIN")) { i++; stmts.AddRange(Block(n, ref i, true)); }
                 else if (Word(n, i, "IF"))
                 {

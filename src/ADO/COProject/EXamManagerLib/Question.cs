@@ -285,6 +285,7 @@ namespace ExamManagerLib
             StringBuilder sbKey = new StringBuilder();
             StringBuilder sbValue = new StringBuilder();
             string SQLString = 
+            "Set XACT_ABORT ON \n"+
             "Begin Transaction \n"+
             "Insert Into Exam_Question\n"+
             "(";
@@ -329,7 +330,8 @@ namespace ExamManagerLib
             ht.Add("UpdateTime", System.DateTime.Now.ToString());
             StringBuilder sb = new StringBuilder();
             StringBuilder sbItem = new StringBuilder();            
-            sbItem.Append("Begin Transaction \n" +
+            sbItem.Append("Set XACT_ABORT ON \n" +
+                         "Begin Transaction \n" +
                          "Update Exam_Question Set ");
             System.Collections.IDictionaryEnumerator e = ht.GetEnumerator();
             while (e.MoveNext())

@@ -38,7 +38,7 @@ namespace ExamManagerLib
             {
                 SQLString += Condition ;
             }
-            SQLString +="Order By OrderStr";
+            SQLString +=" Order By OrderStr";
             DataTable Dt = new DataTable();
             DataSource.Query(SQLString, null, Dt);
             return Dt;
