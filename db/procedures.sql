@@ -435,10 +435,9 @@ BEGIN
     GROUP BY Q.ID, Q.QuestionContent ORDER BY MIN(C.ID);
     SELECT R.ID AS TestPaperContentID, A.UserTestPaperID, A.TesterAnswer FROM Exam_UserTestPaperAnswer A
     INNER JOIN Exam_TestPaperContent C ON C.ID = A.TestPaperContentID
-    INNER JOIN Exam_Question Q ON Q.ID = C.QuestionID
     INNER JOIN (SELECT MIN(C2.ID) AS ID, Q2.ID AS QuestionID FROM Exam_TestPaperContent C2
       INNER JOIN Exam_Question Q2 ON Q2.ID = C2.QuestionID
-      WHERE C2.TestPaperID = TestPaperID AND Q2.QuestionKind >= 4 GROUP BY Q2.ID) R ON R.QuestionID = Q.ID
+      WHERE C2.TestPaperID = TestPaperID AND Q2.QuestionKind >= 4 GROUP BY Q2.ID) R ON R.QuestionID = C.QuestionID
     WHERE C.TestPaperID = TestPaperID;
   END IF;
 END//
