@@ -1,6 +1,5 @@
 // Stand-in for the COSystemLib framework (not to be had here): rewrites the T-SQL batches that the library
-// builds into MariaDB SQL, for the constructs listed in schema-inventory.md section 4 and SET XACT_ABORT, and no
-// others.
+// builds into MariaDB SQL, for the constructs the library uses (SET XACT_ABORT among them), and no others.
 // A batch is split into statements (T-SQL needs no ';'), each statement is rewritten, and the whole runs as
 // one BEGIN NOT ATOMIC ... END when it has IF, otherwise as ';'-joined statements.
 using System;

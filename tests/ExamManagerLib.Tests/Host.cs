@@ -1,4 +1,4 @@
-// The host's part (design.md section 3): what a page does before it calls the library, and the host
+// The host's part: what a page does before it calls the library, and the host
 // system's own rows (users, departments, roles) that the tests need.
 using System;
 using System.Collections;
