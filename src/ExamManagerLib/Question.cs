@@ -550,21 +550,21 @@ namespace ExamManagerLib
             DataTable dt = new QuestionType().Query(ht);
 
 
-            QuestionItem topWarehouse = null;
+            QuestionItem item = null;
             int rows = dt.Rows.Count;
             for (int i = 0; i < rows; i++)
             {
 
                 DataRow dr = dt.Rows[i];
-                topWarehouse = new QuestionItem(dr);
-                if (topWarehouse.Layer == 1)
+                item = new QuestionItem(dr);
+                if (item.Layer == 1)
                 {
 
-                    root.addChild(topWarehouse);
+                    root.addChild(item);
                 }
                 else
                 {
-                    root.getChildById(PublicFuction.CNullToInt(dr["ParentID"])).addChild(topWarehouse);
+                    root.getChildById(PublicFuction.CNullToInt(dr["ParentID"])).addChild(item);
                 }
 
             }

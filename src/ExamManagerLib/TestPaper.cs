@@ -401,17 +401,17 @@ Select 1 From Exam_Question Q  WITH(NOLOCK) Where Exists(
             ScoreReason= TesterID = TesterAnswer = TesterScore = IsCorrect = IsCheck = IsSuspect = CheckUserName = "";
             if (dtAnswer.Rows.Count > 0)
             {
-                DataRow[] dr2 = dtAnswer.Select(" TestPaperContentID=" + TestPaperContentID);
-                if (dr2.Length > 0)
+                DataRow[] drAnswer = dtAnswer.Select(" TestPaperContentID=" + TestPaperContentID);
+                if (drAnswer.Length > 0)
                 {
-                    TesterID = dr2[0]["ID"].ToString();
-                    TesterAnswer = dr2[0]["TesterAnswer"].ToString();
-                    TesterScore = dr2[0]["TesterScore"].ToString();
-                    IsCorrect = dr2[0]["IsCorrect"].ToString();
-                    IsCheck = dr2[0]["IsCheck"].ToString();
-                    IsSuspect = PublicFuction.CNullToInt(dr2[0]["IsSuspect"].ToString()).ToString();
-                    CheckUserName = dr2[0]["CheckUserName"].ToString();
-                    ScoreReason= dr2[0]["ScoreReason"].ToString();
+                    TesterID = drAnswer[0]["ID"].ToString();
+                    TesterAnswer = drAnswer[0]["TesterAnswer"].ToString();
+                    TesterScore = drAnswer[0]["TesterScore"].ToString();
+                    IsCorrect = drAnswer[0]["IsCorrect"].ToString();
+                    IsCheck = drAnswer[0]["IsCheck"].ToString();
+                    IsSuspect = PublicFuction.CNullToInt(drAnswer[0]["IsSuspect"].ToString()).ToString();
+                    CheckUserName = drAnswer[0]["CheckUserName"].ToString();
+                    ScoreReason= drAnswer[0]["ScoreReason"].ToString();
                 }
             }
         }
@@ -501,28 +501,28 @@ Select 1 From Exam_Question Q  WITH(NOLOCK) Where Exists(
         { 
             StringBuilder sb = new StringBuilder();
             Random rd = new System.Random();
-            StringBuilder sbClare = new System.Text.StringBuilder();
+            StringBuilder sbRemain = new System.Text.StringBuilder();
             int j = 0;
             for (; j < dr.Length; )
             {
-                sbClare.Append(j.ToString() + (j == dr.Length - 1 ? "" : ","));
+                sbRemain.Append(j.ToString() + (j == dr.Length - 1 ? "" : ","));
                 j++;
             }
-            string[] strAr = sbClare.ToString().Split(',');
+            string[] strAr = sbRemain.ToString().Split(',');
             for (; strAr.Length > 0 && !strAr[0].Equals(""); )
             {
                 int i = rd.Next(strAr.Length);
                 j = PublicFuction.CNullToInt(strAr[i]);//j为需取的行
                 sb.Append("{");
                 sb.Append(GetQuestionJson(dr[j], dtItem, dtAnswer, Index));
-                sbClare.Remove(0, sbClare.Length);
+                sbRemain.Remove(0, sbRemain.Length);
                 strAr[i] = "";
                 for (int k = 0; k < strAr.Length; k++)
                 {
-                    sbClare.Append((!strAr[k].Equals("") ? strAr[k] + "," : ""));
+                    sbRemain.Append((!strAr[k].Equals("") ? strAr[k] + "," : ""));
                 }
-                sbClare = sbClare.Length > 0 ? sbClare.Remove(sbClare.Length - 1, 1) : sbClare;
-                strAr = sbClare.ToString().Split(',');
+                sbRemain = sbRemain.Length > 0 ? sbRemain.Remove(sbRemain.Length - 1, 1) : sbRemain;
+                strAr = sbRemain.ToString().Split(',');
                 if ((strAr.Length > 0 && !strAr[0].Equals("")))
                 {
                     sb.Append("},");
@@ -543,15 +543,15 @@ Select 1 From Exam_Question Q  WITH(NOLOCK) Where Exists(
             Answer = (drItem.Length > 0 ? "" : "null");
             StringBuilder sb = new StringBuilder();
             Random rd = new System.Random(Guid.NewGuid().GetHashCode());
-            StringBuilder sbClare = new System.Text.StringBuilder();
+            StringBuilder sbRemain = new System.Text.StringBuilder();
 
             int j = 0;
             for (; j < drItem.Length; )
             {
-                sbClare.Append(j.ToString() + (j == drItem.Length - 1 ? "" : ","));
+                sbRemain.Append(j.ToString() + (j == drItem.Length - 1 ? "" : ","));
                 j++;
             }
-            string[] strAr = sbClare.ToString().Split(',');
+            string[] strAr = sbRemain.ToString().Split(',');
             int m = 0;
             for (; strAr.Length > 0 && !strAr[0].Equals("");)
             {
@@ -570,14 +570,14 @@ Select 1 From Exam_Question Q  WITH(NOLOCK) Where Exists(
                     }
                 }
                 m++;
-                sbClare.Remove(0, sbClare.Length);
+                sbRemain.Remove(0, sbRemain.Length);
                 strAr[i] = "";
                 for (int k = 0; k < strAr.Length; k++)
                 {
-                    sbClare.Append((!strAr[k].Equals("") ? strAr[k] + "," : ""));
+                    sbRemain.Append((!strAr[k].Equals("") ? strAr[k] + "," : ""));
                 }
-                sbClare = sbClare.Length > 0 ? sbClare.Remove(sbClare.Length - 1, 1) : sbClare;
-                strAr = sbClare.ToString().Split(',');
+                sbRemain = sbRemain.Length > 0 ? sbRemain.Remove(sbRemain.Length - 1, 1) : sbRemain;
+                strAr = sbRemain.ToString().Split(',');
             }
             return sb.ToString();
         }
@@ -739,14 +739,14 @@ Select  @TestPaperID=SCOPE_IDENTITY(),@UserID=" + System.Web.HttpContext.Current
             {
                 if (!string.IsNullOrEmpty(MethodAr[k]))
                 {
-                    Hashtable ht1 = PublicFunction.Str2HashTable(MethodAr[k]);
+                    Hashtable htMethod = PublicFunction.Str2HashTable(MethodAr[k]);
                     sqlCommand.Append(@"Insert Into Exam_TestPaperQuestionMethod(TestPaperID,MethodIndex,QuestionTypeID,KnowledgePoints,DifficultyLevel,QuestionKind,QuestionCount)values
-(@TestPaperID,'" + (ht1["MethodIndex"].ToString().Equals("") ? "0" : PublicFuction.CStrToSqlStr(ht1["MethodIndex"].ToString())) + @"','"
-+ (ht1["QuestionTypeID"].ToString().Equals("") ? "0" : PublicFuction.CStrToSqlStr(ht1["QuestionTypeID"].ToString())) + @"','"
-+ PublicFuction.CStrToSqlStr(ht1["KnowledgePoints"].ToString()) + @"','"
-+ PublicFuction.CStrToSqlStr(ht1["DifficultyLevel"].ToString()) + @"','"
-+ PublicFuction.CStrToSqlStr(ht1["QuestionKind"].ToString()) + @"','"
-+ PublicFuction.CStrToSqlStr(ht1["QuestionCount"].ToString()) + @"')
+(@TestPaperID,'" + (htMethod["MethodIndex"].ToString().Equals("") ? "0" : PublicFuction.CStrToSqlStr(htMethod["MethodIndex"].ToString())) + @"','"
++ (htMethod["QuestionTypeID"].ToString().Equals("") ? "0" : PublicFuction.CStrToSqlStr(htMethod["QuestionTypeID"].ToString())) + @"','"
++ PublicFuction.CStrToSqlStr(htMethod["KnowledgePoints"].ToString()) + @"','"
++ PublicFuction.CStrToSqlStr(htMethod["DifficultyLevel"].ToString()) + @"','"
++ PublicFuction.CStrToSqlStr(htMethod["QuestionKind"].ToString()) + @"','"
++ PublicFuction.CStrToSqlStr(htMethod["QuestionCount"].ToString()) + @"')
 ");
                 }
                 k++;
@@ -938,14 +938,14 @@ sqlCommand.Append(" IF Not Exists(Select top 1 ID From Exam_UserTestPaper WITH(N
             {
                 if (!string.IsNullOrEmpty(MethodAr[k]))
                 {
-                    Hashtable ht1 = PublicFunction.Str2HashTable(MethodAr[k]);
+                    Hashtable htMethod = PublicFunction.Str2HashTable(MethodAr[k]);
                     sqlCommand.Append(@"Insert Into Exam_TestPaperQuestionMethod(TestPaperID,MethodIndex,QuestionTypeID,KnowledgePoints,DifficultyLevel,QuestionKind,QuestionCount)values
-(@TestPaperID,'" + (ht1["MethodIndex"].ToString().Equals("") ? "0" : PublicFuction.CStrToSqlStr(ht1["MethodIndex"].ToString())) + @"','"
-+ (ht1["QuestionTypeID"].ToString().Equals("") ? "0" : PublicFuction.CStrToSqlStr(ht1["QuestionTypeID"].ToString())) + @"','"
-+ PublicFuction.CStrToSqlStr(ht1["KnowledgePoints"].ToString()) + @"','"
-+ PublicFuction.CStrToSqlStr(ht1["DifficultyLevel"].ToString()) + @"','"
-+ PublicFuction.CStrToSqlStr(ht1["QuestionKind"].ToString()) + @"','"
-+ PublicFuction.CStrToSqlStr(ht1["QuestionCount"].ToString()) + @"')
+(@TestPaperID,'" + (htMethod["MethodIndex"].ToString().Equals("") ? "0" : PublicFuction.CStrToSqlStr(htMethod["MethodIndex"].ToString())) + @"','"
++ (htMethod["QuestionTypeID"].ToString().Equals("") ? "0" : PublicFuction.CStrToSqlStr(htMethod["QuestionTypeID"].ToString())) + @"','"
++ PublicFuction.CStrToSqlStr(htMethod["KnowledgePoints"].ToString()) + @"','"
++ PublicFuction.CStrToSqlStr(htMethod["DifficultyLevel"].ToString()) + @"','"
++ PublicFuction.CStrToSqlStr(htMethod["QuestionKind"].ToString()) + @"','"
++ PublicFuction.CStrToSqlStr(htMethod["QuestionCount"].ToString()) + @"')
 ");
                 }
                 k++;

@@ -276,31 +276,31 @@ T.PaperDisplayType,Convert(float,Round(A.ExamTime/60,2)) As ExamMinute,
             }
 
             int CompanyID = new COSystemLib.Ado.SystemCompany().CompanyID;
-            DataTable Dt1 = new DataTable();
-            Dt1.Columns.Add(new DataColumn("序号", System.Type.GetType("System.String")));
-            Dt1.Columns.Add(new DataColumn("部门名称", System.Type.GetType("System.String")));
-            Dt1.Columns.Add(new DataColumn("姓名", System.Type.GetType("System.String")));
-            Dt1.Columns.Add(new DataColumn("登录帐号", System.Type.GetType("System.String")));
+            DataTable DtLookOver = new DataTable();
+            DtLookOver.Columns.Add(new DataColumn("序号", System.Type.GetType("System.String")));
+            DtLookOver.Columns.Add(new DataColumn("部门名称", System.Type.GetType("System.String")));
+            DtLookOver.Columns.Add(new DataColumn("姓名", System.Type.GetType("System.String")));
+            DtLookOver.Columns.Add(new DataColumn("登录帐号", System.Type.GetType("System.String")));
             if (PaperContent == null)
             {
-                Dt1.Columns.Add(new DataColumn("试卷名称", System.Type.GetType("System.String")));            
+                DtLookOver.Columns.Add(new DataColumn("试卷名称", System.Type.GetType("System.String")));            
             }
-            Dt1.Columns.Add(new DataColumn("考试状态", System.Type.GetType("System.String")));
-            Dt1.Columns.Add(new DataColumn("客观题成绩", System.Type.GetType("System.String")));
-            Dt1.Columns.Add(new DataColumn("主观题成绩", System.Type.GetType("System.String")));
-            Dt1.Columns.Add(new DataColumn("总成绩", System.Type.GetType("System.String")));
+            DtLookOver.Columns.Add(new DataColumn("考试状态", System.Type.GetType("System.String")));
+            DtLookOver.Columns.Add(new DataColumn("客观题成绩", System.Type.GetType("System.String")));
+            DtLookOver.Columns.Add(new DataColumn("主观题成绩", System.Type.GetType("System.String")));
+            DtLookOver.Columns.Add(new DataColumn("总成绩", System.Type.GetType("System.String")));
             int ColCount = PaperContent == null ? 9 : 8;
             if (PaperContent != null)
             {
                 for (int i = 0, count = PaperContent.Rows.Count; i < count; i++)
                 {
                     DataRow DR = PaperContent.Rows[i];
-                    Dt1.Columns.Add(new DataColumn(DR["QuestionContent"].ToString() + (Dt1.Columns.Contains(DR["QuestionContent"].ToString()) ? "(" + (i + 1) + ")" : ""), System.Type.GetType("System.String")));
+                    DtLookOver.Columns.Add(new DataColumn(DR["QuestionContent"].ToString() + (DtLookOver.Columns.Contains(DR["QuestionContent"].ToString()) ? "(" + (i + 1) + ")" : ""), System.Type.GetType("System.String")));
                 }
             }
             for (int i = 0, count = Dt.Rows.Count; i < count; i++)
             {
-                DataRow DR = Dt1.NewRow();
+                DataRow DR = DtLookOver.NewRow();
                 DR["序号"] = (i + 1).ToString();
                 DR["部门名称"] = Dt.Rows[i]["AncestorName"].ToString();
                 DR["姓名"] = Dt.Rows[i]["UserName"].ToString();
@@ -313,8 +313,8 @@ T.PaperDisplayType,Convert(float,Round(A.ExamTime/60,2)) As ExamMinute,
                 {
                     for (int j = 0, count1 = PaperContent.Rows.Count; j < count1; j++)
                     {
-                        DataRow tempRow = PaperContent.Rows[j];
-                        DataRow[] FDR = UserAnswer.Select("TestPaperContentID=" + tempRow["ID"].ToString() + " And UserTestPaperID=" + Dt.Rows[i]["ID"].ToString());
+                        DataRow ContentRow = PaperContent.Rows[j];
+                        DataRow[] FDR = UserAnswer.Select("TestPaperContentID=" + ContentRow["ID"].ToString() + " And UserTestPaperID=" + Dt.Rows[i]["ID"].ToString());
                         if (FDR.Length > 0)
                         {
                             DR[ColCount + j] = FDR[0]["TesterAnswer"].ToString();
@@ -329,9 +329,9 @@ T.PaperDisplayType,Convert(float,Round(A.ExamTime/60,2)) As ExamMinute,
                 {
                     DR["试卷名称"] = Dt.Rows[i]["TestPaperName"].ToString();
                 }
-                Dt1.Rows.Add(DR);
+                DtLookOver.Rows.Add(DR);
             }
-            return Dt1;
+            return DtLookOver;
 
 
         }
