@@ -21,8 +21,8 @@ namespace ExamManagerLib
                 DataTable dt = new TestPaper().Query(" And A.ID="+ TestPaperID.ToString());
                 if (dt.Rows.Count > 0)
                 {
-                    QuestionRandom = (dt.Rows[0]["QuestionRandom"].ToString().Equals("1") ? true : false);
-                    QuestionItemRandom = (dt.Rows[0]["QuestionItemRandom"].ToString().Equals("1") ? true : false);
+                    QuestionRandom = dt.Rows[0]["QuestionRandom"].ToString().Equals("1");
+                    QuestionItemRandom = dt.Rows[0]["QuestionItemRandom"].ToString().Equals("1");
                 }
             }
             public Int64 UserTestPaperID = 0;
@@ -342,7 +342,6 @@ Select 1 From Exam_Question Q  WITH(NOLOCK) Where Exists(
 
             StringBuilder sb = new StringBuilder();
             sb.Append("{TestPaper:[");
-            string QuestionText = string.Empty;
             int j = 0;
             for (int i = 0, l = dtKind.Rows.Count; i < l; i++)
             {
@@ -451,13 +450,13 @@ Select 1 From Exam_Question Q  WITH(NOLOCK) Where Exists(
                     sb.Append("TesterAnswer:\"\",");
                     break;
                     case 1://试卷考试
-                    sb.Append("TesterID:\"" + TesterID.ToString() + "\",");
+                    sb.Append("TesterID:\"" + TesterID + "\",");
                     sb.Append("TempAnswer:\"" + PublicFunction.ToHtml(dr["TempAnswer"].ToString()) + "\",");
                     sb.Append("TesterAnswer:\"" + PublicFunction.ToHtml(TesterAnswer) + "\",");
                     sb.Append("IsSave:" + (!string.IsNullOrEmpty(TesterAnswer.Trim()) ? "true" : "false")  + ",");
                     break;
                     case 2://试卷阅卷
-                    sb.Append("TesterID:\"" + TesterID.ToString() + "\",");
+                    sb.Append("TesterID:\"" + TesterID + "\",");
                     sb.Append("TesterAnswer:\"" + PublicFunction.ToHtml(TesterAnswer) + "\",");
                     sb.Append("TesterScore:\"" + TesterScore + "\",");
                     sb.Append("IsCorrect:\"" + IsCorrect + "\",");
@@ -679,7 +678,6 @@ Insert Into Exam_TestPaperQuestionMethod
         /// <returns></returns>
         public string Add(Hashtable ht , Hashtable htItem,string Method)
         {
-            ReturnCode rc = new ReturnCode();
             StringBuilder sqlAttribute = new StringBuilder();
             StringBuilder sqlValue = new StringBuilder();
             StringBuilder sqlCommand = new StringBuilder();
@@ -722,17 +720,15 @@ Select  @TestPaperID=SCOPE_IDENTITY(),@UserID=" + System.Web.HttpContext.Current
 ");
 
             int i = 0;
-            StringBuilder sqlCommand1 = new StringBuilder();
             while (htItem["Score" + i.ToString()] != null)
             {
 
-                sqlCommand1.Append(@"Insert Into Exam_TestPaperQuestionKind(TestPaperID,QuestionKind,Score,OrderID)values
+                sqlCommand.Append(@"Insert Into Exam_TestPaperQuestionKind(TestPaperID,QuestionKind,Score,OrderID)values
 (@TestPaperID,'" + PublicFuction.CStrToSqlStr(htItem["QuestionKind" + i.ToString()].ToString()) + @"','" + PublicFuction.CStrToSqlStr(htItem["Score" + i.ToString()].ToString()) + @"',"
                              + PublicFuction.CStrToSqlStr(htItem["OrderID" + i.ToString()].ToString()) + @")
 ");
                 i++;
             }
-            sqlCommand.Append(sqlCommand1);
             string[] MethodAr = Method.Split(PublicFunction.ars);
             int k = 0, l = MethodAr.Length;
             for (; k < l; )
@@ -787,7 +783,7 @@ Select  @TotalQuestion=Count(*) From Exam_TestPaperContent Where  TestPaperID=@T
  Select @TotalQuestion As TotalQuestion,@QuestionCount As QuestionCount 
 Commit Transaction");
             DataTable dt = new DataTable();
-            rc = DataSource.Query(sqlCommand.ToString(), null, dt);
+            DataSource.Query(sqlCommand.ToString(), null, dt);
             if (dt.Rows.Count > 0)
             {
                 return   dt.Rows[0][0].ToString()+ "#" + dt.Rows[0][1].ToString();
@@ -920,16 +916,14 @@ Select IsNull(@MaxRID,1),'Exam_TestPaper_Report',@TestPaperID,1,A.UserID," + Sys
             //如果已经考试不能修改试题
 sqlCommand.Append(" IF Not Exists(Select top 1 ID From Exam_UserTestPaper WITH(NOLOCK) Where TestPaperID=@TestPaperID And TestStatus>2  )\n Begin \n Delete Exam_TestPaperQuestionKind Where TestPaperID=@TestPaperID \n");
             int i = 0;
-            StringBuilder sqlCommand1 = new StringBuilder();
             while (htItem["Score" + i.ToString()] != null)
             {
-                sqlCommand1.Append(@"Insert Into Exam_TestPaperQuestionKind(TestPaperID,QuestionKind,Score,OrderID)values
+                sqlCommand.Append(@"Insert Into Exam_TestPaperQuestionKind(TestPaperID,QuestionKind,Score,OrderID)values
 (@TestPaperID,'" + PublicFuction.CStrToSqlStr(htItem["QuestionKind" + i.ToString()].ToString()) + @"','" + PublicFuction.CStrToSqlStr(htItem["Score" + i.ToString()].ToString()) + @"',"
                              + PublicFuction.CStrToSqlStr(htItem["OrderID" + i.ToString()].ToString()) + @")
 ");
                 i++;
             }
-            sqlCommand.Append(sqlCommand1);
             sqlCommand.Append(@" Delete Exam_TestPaperQuestionMethod Where TestPaperID=@TestPaperID 
 ");
             string[] MethodAr = Method.Split(PublicFunction.ars);
@@ -1019,8 +1013,7 @@ End
 
             long ID;
             long.TryParse(TestPaperID, out ID);
-            DataTable dt = new DataTable();
-            dt = new TestPaper().Query(" AND a.ID = " + ID.ToString());
+            DataTable dt = new TestPaper().Query(" AND a.ID = " + ID.ToString());
             if (dt != null && dt.Rows.Count > 0)
             {
                 if (dt.Rows[0]["Testee"].ToString().Equals("1"))

@@ -54,7 +54,7 @@ Where 1=1
             ParameterList Pl = PublicFunction.Hashtable2Pl(ht);
             Pl.addParameter("@UserID", SqlDbType.BigInt, 0, SystemUsers.UserID);
             DataTable Dt = new DataTable();
-            ReturnCode Rt = DataSource.RunProc("HumanResource_Exam_GetTempAnswer", Pl, Dt);
+            DataSource.RunProc("HumanResource_Exam_GetTempAnswer", Pl, Dt);
             StringBuilder sb = new StringBuilder();
             for (int i = 0, count = Dt.Rows.Count; i < count; i++)
             {
@@ -275,7 +275,6 @@ T.PaperDisplayType,Convert(float,Round(A.ExamTime/60,2)) As ExamMinute,
                 UserAnswer = ds.Tables[2];
             }
 
-            int CompanyID = new COSystemLib.Ado.SystemCompany().CompanyID;
             DataTable DtLookOver = new DataTable();
             DtLookOver.Columns.Add(new DataColumn("序号", System.Type.GetType("System.String")));
             DtLookOver.Columns.Add(new DataColumn("部门名称", System.Type.GetType("System.String")));
@@ -476,7 +475,6 @@ left join system_paramvalue g WITH(NOLOCK) on a.SalaryLevel = g.paramvalue and g
             ht.Add("@PlanExamEndDate", PlanExamEndDate);
             ht.Add("@UserID", COSystemLib.Ado.SystemUsers.UserID);
             ParameterList Pl = PublicFunction.Hashtable2Pl(ht);
-            DataTable Dt = new DataTable();
             ReturnCode Rt = DataSource.RunProc("HumanResource_Exam_TestPaperArrangeUsers", Pl);
             if (Rt.Code > 0)
             {
@@ -505,7 +503,6 @@ left join system_paramvalue g WITH(NOLOCK) on a.SalaryLevel = g.paramvalue and g
             ht.Add("@PlanExamEndDate", PlanExamEndDate);
             ht.Add("@UserID", COSystemLib.Ado.SystemUsers.UserID);
             ParameterList Pl = PublicFunction.Hashtable2Pl(ht);
-            DataTable Dt = new DataTable();
             ReturnCode Rt = DataSource.RunProc("HumanResource_Exam_TestPaperArrangeUsers", Pl);
             if (Rt.Code > 0)
             {
@@ -558,7 +555,7 @@ left join system_paramvalue g WITH(NOLOCK) on a.SalaryLevel = g.paramvalue and g
             Pl.addParameter("@UserID", System.Data.SqlDbType.BigInt, 0, COSystemLib.Ado.SystemUsers.UserID);
             Pl.addParameter("@UserTestPaperID", System.Data.SqlDbType.BigInt, 0, UserTestPaperID);
             DataTable Dt = new DataTable();
-            ReturnCode Rt = DataSource.RunProc("Exam_TestPaper_ExamBegin", Pl, Dt);
+            DataSource.RunProc("Exam_TestPaper_ExamBegin", Pl, Dt);
             Pl.clareParameters();
             return Dt;
         }
